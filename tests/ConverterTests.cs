@@ -9,7 +9,7 @@ public class ConverterTests
     static readonly string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
 
     // draws on a white 24-bit bitmap, saves it as <name>.bmp and runs the start on it with the options
-    static string draw_and_convert(string name, int width, int height, Action<Graphics> draw, params string[] options)
+    static void draw_and_convert(string name, int width, int height, Action<Graphics> draw, params string[] options)
     {
         string path = Path.Combine(folder, name + ".bmp");
         using (Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb))
@@ -22,7 +22,6 @@ public class ConverterTests
             bmp.Save(path, ImageFormat.Bmp);
         }
         convert(path, options);
-        return path;
     }
 
     static void convert(string path, params string[] options)
@@ -44,6 +43,8 @@ public class ConverterTests
         string start = "G01 X" + x + ".000 Y" + (height - 1 - y) + ".000 Z";
         return Array.Find(nc, line => line.StartsWith(start)).Substring(start.Length);
     }
+
+    static readonly Brush grey = new SolidBrush(Color.FromArgb(128, 128, 128));
 
     static void black(Graphics g, int x, int y, int size)
     {
@@ -69,7 +70,7 @@ public class ConverterTests
     [Fact]
     public void U_mode_cuts_black_to_the_depth_and_grey_to_its_share()
     {
-        draw_and_convert("U", 10, 8, g => { black(g, 2, 2, 1); g.FillRectangle(new SolidBrush(Color.FromArgb(128, 128, 128)), 5, 2, 1, 1); },
+        draw_and_convert("U", 10, 8, g => { black(g, 2, 2, 1); g.FillRectangle(grey, 5, 2, 1, 1); },
             "--width_length_mm", "10", "--U_mode", "--U_mode_depth", "0.5");
         string[] nc = nc_lines("U", "_U_result");
         Assert.Equal("-0.500", z_at(nc, 2, 2, 8));
@@ -80,7 +81,7 @@ public class ConverterTests
     [Fact]
     public void monochromatic_mode_cuts_grey_to_the_full_depth()
     {
-        draw_and_convert("mono", 10, 8, g => g.FillRectangle(new SolidBrush(Color.FromArgb(128, 128, 128)), 5, 2, 1, 1),
+        draw_and_convert("mono", 10, 8, g => g.FillRectangle(grey, 5, 2, 1, 1),
             "--width_length_mm", "10", "--U_mode", "--U_mode_depth", "0.5", "--monochromatic_mode");
         Assert.Equal("-0.500", z_at(nc_lines("mono", "_U_result"), 5, 2, 8));
     }
