@@ -52,6 +52,11 @@ namespace BMPNC_Converter
                 file_trans_prop.one_pixcel_bit = pixcelBitNum;
                 file_trans_prop.one_pixcel_byte = file_trans_prop.one_pixcel_bit / 8;
                 if (file_trans_prop.one_pixcel_bit == 1) file_trans_prop.one_pixcel_byte = 1;
+                if (file_trans_prop.one_pixcel_byte == 0)
+                {
+                    Console.WriteLine("未対応のファイルフォーマットです.");
+                    return;
+                }
                 file_trans_prop.stride = bmpData.Stride;
                 file_trans_prop.width = img.Width;
                 file_trans_prop.height = img.Height;

@@ -138,6 +138,12 @@ public class ConverterTests
         string[] nc = nc_lines("onebit", "_laser_pointing_result");
         Assert.Equal("-255.000", z_at(nc, 10, 3, 8));
         Assert.Equal("0.000", z_at(nc, 11, 3, 8));
+
+        // a 4-bit bitmap has no whole byte a pixel: it is refused, not divided by zero
+        string four_bit_path = Path.Combine(folder, "fourbit.bmp");
+        using (Bitmap bmp = new Bitmap(8, 8, PixelFormat.Format4bppIndexed)) bmp.Save(four_bit_path, ImageFormat.Bmp);
+        convert(four_bit_path, "--width_length_mm", "8", "--laser_pointing_mode");
+        Assert.False(File.Exists(Path.Combine(folder, "fourbit_laser_pointing_result.nc")));
     }
 
     [Fact]
