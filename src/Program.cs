@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using Algorithms;
-using System.Data;
 using System.IO;
 
 namespace BMPNC_Converter
@@ -65,8 +64,6 @@ namespace BMPNC_Converter
 
             if (file_trans_prop.one_pixcel_bit == 1)
             {
-                byte[] byte1 = ImageToByteArray(img);
-                int byte_arr_row_num = byte1.Length / img.Width;
                 int stride = file_trans_prop.stride * 8 % file_trans_prop.width;
                 pad = stride;
             }
@@ -218,9 +215,6 @@ namespace BMPNC_Converter
                 }
             }
 
-            DataTable dt = new DataTable();
-
-
             //レーザ照射モード
             if (file_trans_prop.laser_pointing_mode)
             {
@@ -240,7 +234,6 @@ namespace BMPNC_Converter
                 }
                 double[,] hight_array = new double[image_colored_arr.GetLength(0), image_colored_arr.GetLength(1)];
 
-                int abs_ratio = (int)file_trans_prop.pixel_to_abslute_length_ratio;
                 for (int i = 0; i < hight_array.GetLength(0); i++)
                 {
                     for (int j = 0; j < hight_array.GetLength(1); j++)
@@ -283,7 +276,6 @@ namespace BMPNC_Converter
                 }
                 double[,] hight_array = new double[image_colored_arr.GetLength(0), image_colored_arr.GetLength(1)];
 
-                int abs_ratio = (int)file_trans_prop.pixel_to_abslute_length_ratio;
                 for (int i = 0; i < hight_array.GetLength(0); i++)
                 {
                     for (int j = 0; j < hight_array.GetLength(1); j++)
@@ -326,7 +318,6 @@ namespace BMPNC_Converter
                 }
 
                 double[,] hight_array = new double[image_colored_arr.GetLength(0), image_colored_arr.GetLength(1)];
-                int abs_ratio = (int)file_trans_prop.pixel_to_abslute_length_ratio;
 
 
                 byte max_number = 0;
@@ -370,8 +361,6 @@ namespace BMPNC_Converter
 
                 int[,] colored_arr = new int[arr.GetLength(0), arr.GetLength(1)];
 
-
-                int abs_ratio = (int)file_trans_prop.pixel_to_abslute_length_ratio;
 
                 int i = 0;
 
@@ -490,22 +479,6 @@ namespace BMPNC_Converter
                     }
                 }
 
-                // max hight of hight array.
-
-                double max_height = Double.MinValue;
-
-                for (int j = 0; j < hight_array.GetLength(0); j++)
-                {
-                    for (int k = 0; k < hight_array.GetLength(1); k++)
-                    {
-                        double colored = hight_array[j, k];
-                        if (max_height < colored)
-                        {
-                            max_height = colored;
-                        }
-                    }
-                }
-
                 double ratio_abs = -file_trans_prop.V_mode_slope_ratio;
 
                 for (int j = 0; j < hight_array.GetLength(0); j++)
@@ -553,8 +526,6 @@ namespace BMPNC_Converter
             Color[,] colored_ary = new Color[file_trans_prop.height, file_trans_prop.width + offset];
             Bitmap bt1;
             //書き換える画素情報の用意
-            byte[] ary = new byte[file_trans_prop.height * (file_trans_prop.width + offset)];
-            int i = 0;
             int j;
             for (j = 0; j < file_trans_prop.height; j++)
             {
@@ -563,7 +534,6 @@ namespace BMPNC_Converter
                     byte color = output_arr[j, k];
                     Color dot_color = Color.FromArgb(color, color, color);
                     colored_ary[j, k] = dot_color;
-                    i++;
                 }
             }
             //現行画像を途の新しい大きさで生成
