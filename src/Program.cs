@@ -64,8 +64,7 @@ namespace BMPNC_Converter
 
             if (file_trans_prop.one_pixcel_bit == 1)
             {
-                int stride = file_trans_prop.stride * 8 % file_trans_prop.width;
-                pad = stride;
+                pad = file_trans_prop.stride * 8 % file_trans_prop.width;
             }
 
 
@@ -225,11 +224,7 @@ namespace BMPNC_Converter
                 {
                     for (int j = 0; j < file_trans_prop.height - 1; j++)
                     {
-                        byte color = arr[j, i];
-
-                        byte bw_conveted_color = color;
-
-                        image_colored_arr[j, i] = bw_conveted_color;
+                        image_colored_arr[j, i] = arr[j, i];
                     }
                 }
                 double[,] hight_array = new double[image_colored_arr.GetLength(0), image_colored_arr.GetLength(1)];
@@ -267,11 +262,7 @@ namespace BMPNC_Converter
                 {
                     for (int j = 0; j < file_trans_prop.height - 1; j++)
                     {
-                        byte color = arr[j, i];
-
-                        byte bw_conveted_color = color;
-
-                        image_colored_arr[j, i] = bw_conveted_color;
+                        image_colored_arr[j, i] = arr[j, i];
                     }
                 }
                 double[,] hight_array = new double[image_colored_arr.GetLength(0), image_colored_arr.GetLength(1)];
@@ -309,11 +300,7 @@ namespace BMPNC_Converter
                 {
                     for (int j = 0; j < file_trans_prop.height - 1; j++)
                     {
-                        byte color = arr[j, i];
-
-                        byte bw_conveted_color = color;
-
-                        image_colored_arr[j, i] = bw_conveted_color;
+                        image_colored_arr[j, i] = arr[j, i];
                     }
                 }
 
