@@ -40,8 +40,8 @@ namespace BMPNC_Converter
                 int pixcelBitNum = 0;
                 for (int i = 1; i < pixcel_format_str_replaced.Length; i++)
                 {
-                    bool iis_parsable = Int32.TryParse(pixcel_format_str_replaced.Substring(0, i), out pixcelBitNum);
-                    if (!iis_parsable)
+                    bool is_parsable = Int32.TryParse(pixcel_format_str_replaced.Substring(0, i), out pixcelBitNum);
+                    if (!is_parsable)
                     {
                         pixcelBitNum = Int32.Parse(pixcel_format_str_replaced.Substring(0, i-1));
                         break;
